@@ -1,0 +1,67 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using talmeTor.Iguana.Plugin;
+using Xunit;
+
+public class ConnectionTests
+{
+	[Fact]
+	public void DisconnectEndsInOneDisconnectedEventDueToPlugin()
+	{
+		using ( var Engine = new EngineProcess( "--source", "S" ) )
+		{
+			var Source = new Source();
+			int Disconnected = 0;
+			Source.Disconnected += ( sender, Args ) => Disconnected++;
+			Source.Connect( "localhost", Engine.Port, "S" );
+			Assert.False( Source.WaitForDisconnectWithTimeout( 300 ) );
+			Source.Disconnect();
+			Assert.True( Source.WaitForDisconnectWithTimeout( 10000 ) );
+			Assert.Equal( 1, Disconnected );
+			DisconnectReason Reason = Source.DisconnectReason;
+			Assert.True( Reason.DueToPlugin );
+			Assert.False( Reason.DueToIguana );
+			Assert.False( Reason.DueToError );
+			Source.Dispose();
+		}
+	}
+
+	[Fact]
+	public void ConnectFailuresThrowPluginExceptionsNamingTheCause()
+	{
+		var Listener = new TcpListener( IPAddress.Loopback, 0 );
+		Listener.Start();
+		int FreePort = ( (IPEndPoint)Listener.LocalEndpoint ).Port;
+		Listener.Stop();
+		var Destination = new Destination();
+		Destination.ConnectTimeout = 2000;
+		Assert.Contains( "Connection refused", Assert.Throws<PluginException>( () => Destination.Connect( "localhost", FreePort, "D" ) ).Message );
+		using ( var Engine = new EngineProcess( "--source", "S" ) )
+			Assert.Contains( "Unknown destination channel 'Nowhere'", Assert.Throws<PluginException>( () => Destination.Connect( "localhost", Engine.Port, "Nowhere" ) ).Message );
+		Destination.Dispose();
+	}
+
+	[Fact]
+	public void DebugLogHoldsTheFramesSentAndReceived()
+	{
+		string LogFile = Path.GetTempFileName();
+		using ( var Engine = new EngineProcess( "--destination", "D=" + EngineProcess.MessageFile() ) )
+		{
+			var Destination = new Destination();
+			Destination.EnableDebugLogging( LogFile );
+			Destination.Connect( "localhost", Engine.Port, "D" );
+			Assert.True( Destination.WaitForDisconnectWithTimeout( 10000 ) );
+			DisconnectReason Reason = Destination.DisconnectReason;
+			Assert.True( Reason.DueToIguana );
+			Assert.False( Reason.DueToError );
+			Assert.Equal( "No more messages for channel 'D'", Reason.Description );
+			Destination.Dispose();
+		}
+		string Log = File.ReadAllText( LogFile );
+		Assert.Contains( "sent: DESTINATION\tD\n", Log );
+		Assert.Contains( "received: OK\n", Log );
+		Assert.Contains( "received: STOP\t0\tNo more messages for channel 'D'\n", Log );
+	}
+}
