@@ -8,16 +8,23 @@ using Xunit;
 public class ConnectionTests
 {
 	[Fact]
-	public void DisconnectEndsInOneDisconnectedEventDueToPlugin()
+	public void DisconnectFromAHandlerEndsInOneDisconnectedEventDueToPlugin()
 	{
 		using ( var Engine = new EngineProcess( "--source", "S" ) )
 		{
 			var Source = new Source();
 			int Disconnected = 0;
+			bool Stop = false;
+			// With no message supplied the engine asks again, until the handler disconnects.
+			Source.MessageRequested += ( sender, Args, Inputs, Outputs ) =>
+			{
+				if ( Stop )
+					Source.Disconnect();
+			};
 			Source.Disconnected += ( sender, Args ) => Disconnected++;
 			Source.Connect( "localhost", Engine.Port, "S" );
 			Assert.False( Source.WaitForDisconnectWithTimeout( 300 ) );
-			Source.Disconnect();
+			Stop = true;
 			Assert.True( Source.WaitForDisconnectWithTimeout( 10000 ) );
 			Assert.Equal( 1, Disconnected );
 			DisconnectReason Reason = Source.DisconnectReason;
@@ -26,6 +33,20 @@ public class ConnectionTests
 			Assert.False( Reason.DueToError );
 			Source.Dispose();
 		}
+	}
+
+	[Fact]
+	public void LostConnectionIsDueToError()
+	{
+		var Source = new Source();
+		using ( var Engine = new EngineProcess( "--source", "S" ) )
+			Source.Connect( "localhost", Engine.Port, "S" );
+		Assert.True( Source.WaitForDisconnectWithTimeout( 10000 ) );
+		DisconnectReason Reason = Source.DisconnectReason;
+		Assert.True( Reason.DueToError );
+		Assert.False( Reason.DueToIguana || Reason.DueToPlugin );
+		Assert.Equal( "The connection to the engine was lost", Reason.Description );
+		Source.Dispose();
 	}
 
 	[Fact]
