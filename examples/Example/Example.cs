@@ -51,8 +51,8 @@ static class Example
 			Outputs.MessageProcessedFlag = true;
 		};
 		Destination.Disconnected += ( sender, Args ) => Console.WriteLine( "Disconnected" );
+		Console.WriteLine( "Connecting to destination channel " + Channel );
 		Destination.Connect( Host, Port, Channel );
-		Console.WriteLine( "Connected to destination channel " + Channel );
 		Destination.WaitForDisconnect();
 		PrintReason( Destination.DisconnectReason );
 		Destination.Dispose();
@@ -74,8 +74,8 @@ static class Example
 		Source.MessageRequestCompleted += ( sender, Args, Inputs, Outputs ) =>
 			Console.WriteLine( "Completed line " + Inputs.PluginMessageId + ": log id " + Inputs.MessageLogId + ", processed " + Inputs.MessageProcessed );
 		Source.Disconnected += ( sender, Args ) => Console.WriteLine( "Disconnected" );
+		Console.WriteLine( "Connecting to source channel " + Channel );
 		Source.Connect( Host, Port, Channel );
-		Console.WriteLine( "Connected to source channel " + Channel );
 		Source.WaitForDisconnect();
 		PrintReason( Source.DisconnectReason );
 		Source.Dispose();
