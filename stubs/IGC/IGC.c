@@ -38,6 +38,8 @@
 #include <unistd.h>
 
 #define EXPORT __attribute__((visibility("default")))
+#define TEXT(s) ((s) ? (s) : "")
+#define FLAG(b) ((b) ? "1" : "0")
 typedef void *result;
 
 /* One record type serves every object; the enums below name its fields for each kind. */
@@ -68,8 +70,7 @@ enum { MS, DELETED, MARKED, RESUBMITTED, IS_RESUBMISSION }; /* log message: s[] 
 
 static rec *make(size_t size)
 {
-	rec *r = calloc(1, size);
-	return r;
+	return calloc(1, size);
 }
 
 static void addref(rec *r)
@@ -99,22 +100,36 @@ static void set(char **field, const char *value)
 	*field = copy;
 }
 
-static result fail(const char *format, ...)
+static char *format(const char *text, va_list args)
+{
+	char *formatted;
+	return vasprintf(&formatted, text, args) < 0 ? NULL : formatted;
+}
+
+static result fail(const char *text, ...)
 {
 	rec *e = make(sizeof(rec));
 	va_list args;
-	va_start(args, format);
-	if (vasprintf(&e->s[DESCRIPTION], format, args) < 0)
-		e->s[DESCRIPTION] = NULL;
+	va_start(args, text);
+	e->s[DESCRIPTION] = format(text, args);
 	va_end(args);
 	return e;
+}
+
+static void set_formatted(char **field, const char *text, ...)
+{
+	va_list args;
+	va_start(args, text);
+	free(*field);
+	*field = format(text, args);
+	va_end(args);
 }
 
 #define OBJECT(P) \
 	EXPORT result P##Create(rec **r) { *r = make(sizeof(rec)); return 0; } \
 	EXPORT result P##AddRef(rec *h) { addref(h); return 0; } \
 	EXPORT result P##Release(rec *h) { release(h); return 0; }
-#define GET_STRING(F, K) EXPORT result F(rec *h, const char **r) { *r = h->s[K] ? h->s[K] : ""; return 0; }
+#define GET_STRING(F, K) EXPORT result F(rec *h, const char **r) { *r = TEXT(h->s[K]); return 0; }
 #define SET_STRING(F, K) EXPORT result F(rec *h, const char *v) { set(&h->s[K], v); return 0; }
 #define GET_BOOL(F, K) EXPORT result F(rec *h, char *r) { *r = h->i[K] != 0; return 0; }
 #define SET_BOOL(F, K) EXPORT result F(rec *h, int32_t v) { h->i[K] = v != 0; return 0; }
@@ -262,11 +277,10 @@ static int dial(const char *host, int port, int timeout_ms, char **cause)
 			fcntl(fd, F_SETFL, flags);
 			break;
 		}
-		free(*cause);
-		if (error == ETIMEDOUT)
-			status = asprintf(cause, "no connection within %d ms", timeout_ms);
+		if (error != ETIMEDOUT)
+			set(cause, strerror(error));
 		else
-			*cause = strdup(strerror(error));
+			set_formatted(cause, "no connection within %d ms", timeout_ms);
 		close(fd);
 		fd = -1;
 	}
@@ -393,8 +407,8 @@ static void destination_message(connection *c, event callback, const char *log_i
 	char delay[16], *result = NULL;
 	size_t length = 0;
 	snprintf(delay, sizeof delay, "%d", o->i[DELAY]);
-	frame(&result, &length, "RESULT", o->i[PROCESSED] ? "1" : "0", o->i[RESEND] ? "1" : "0", delay,
-	      o->i[STOP] ? "1" : "0", o->i[STOP_ERROR] ? "1" : "0", o->s[REASON] ? o->s[REASON] : "", NULL);
+	frame(&result, &length, "RESULT", FLAG(o->i[PROCESSED]), FLAG(o->i[RESEND]), delay, FLAG(o->i[STOP]),
+	      FLAG(o->i[STOP_ERROR]), TEXT(o->s[REASON]), NULL);
 	send_frames(c, result, length);
 	free(result);
 	release(o);
@@ -405,8 +419,8 @@ static void source_request(connection *c)
 	rec *o = raise_with(c, on_message_requested, make(sizeof(rec)));
 	char *outbound = NULL;
 	size_t length = 0;
-	frame(&outbound, &length, "OUTBOUND", o->s[PLUGIN_ID] ? o->s[PLUGIN_ID] : "", o->s[OUTBOUND] ? o->s[OUTBOUND] : "",
-	      o->i[STOP] ? "1" : "0", o->i[STOP_ERROR] ? "1" : "0", o->s[REASON] ? o->s[REASON] : "", NULL);
+	frame(&outbound, &length, "OUTBOUND", TEXT(o->s[PLUGIN_ID]), TEXT(o->s[OUTBOUND]), FLAG(o->i[STOP]),
+	      FLAG(o->i[STOP_ERROR]), TEXT(o->s[REASON]), NULL);
 	send_frames(c, outbound, length);
 	free(outbound);
 	release(o);
@@ -426,10 +440,10 @@ static void *serve(void *argument)
 	connection *c = argument;
 	rec *reason = make(sizeof(rec));
 	char *line, *f[8];
+	int destination = c->kind[0] == 'D';
 	while ((line = read_line(&c->in))) {
 		debug(c, "received", line, strlen(line));
 		int n = split(line, f, 8);
-		int destination = c->kind[0] == 'D';
 		if (!strcmp(f[0], "STOP")) {
 			reason->i[DUE_TO_IGUANA] = 1;
 			reason->i[DUE_TO_ERROR] = n > 1 && atoi(f[1]);
@@ -463,7 +477,7 @@ static void *serve(void *argument)
 	c->in.length = 0;
 	pthread_mutex_unlock(&c->lock);
 	debug(c, "disconnected", reason->s[DESCRIPTION], strlen(reason->s[DESCRIPTION]));
-	raise_event(c, NULL, c->kind[0] == 'D' ? on_destination_disconnected : on_source_disconnected, NULL, NULL);
+	raise_event(c, NULL, destination ? on_destination_disconnected : on_source_disconnected, NULL, NULL);
 	pthread_mutex_lock(&c->lock);
 	c->connected = 0;
 	pthread_cond_broadcast(&c->changed);
@@ -583,6 +597,8 @@ static result set_debug_file(connection *c, const char *file)
 	return 0;
 }
 
+/* The six callbacks are set once per process. */
+#define SET_CALLBACK(F, TYPE, CALLBACK) EXPORT result F(TYPE e) { CALLBACK = e; return 0; }
 #define CONNECTION(P, KIND, ON_DISCONNECTED) \
 	EXPORT result P##Create(connection **r) { return create_connection(r, KIND); } \
 	EXPORT result P##AddRef(rec *h) { addref(h); return 0; } \
@@ -599,34 +615,15 @@ static result set_debug_file(connection *c, const char *file)
 	EXPORT result P##WaitForDisconnect(connection *c) { wait_for_disconnect(c, -1); return 0; } \
 	EXPORT result P##WaitForDisconnectWithTimeout(connection *c, int32_t ms, char *r) \
 	{ *r = wait_for_disconnect(c, ms < 0 ? 0 : ms); return 0; } \
-	EXPORT result P##SetDisconnectedCallback(disconnected_event e) { ON_DISCONNECTED = e; return 0; }
+	SET_CALLBACK(P##SetDisconnectedCallback, disconnected_event, ON_DISCONNECTED)
 
 CONNECTION(IGCdestination, "DESTINATION", on_destination_disconnected)
 CONNECTION(IGCsource, "SOURCE", on_source_disconnected)
 
-EXPORT result IGCdestinationSetMessageReceivedCallback(event e)
-{
-	on_message_received = e;
-	return 0;
-}
-
-EXPORT result IGCdestinationSetResubmissionPreviewMessageReceivedCallback(event e)
-{
-	on_preview_received = e;
-	return 0;
-}
-
-EXPORT result IGCsourceSetMessageRequestedCallback(event e)
-{
-	on_message_requested = e;
-	return 0;
-}
-
-EXPORT result IGCsourceSetMessageRequestCompletedCallback(event e)
-{
-	on_request_completed = e;
-	return 0;
-}
+SET_CALLBACK(IGCdestinationSetMessageReceivedCallback, event, on_message_received)
+SET_CALLBACK(IGCdestinationSetResubmissionPreviewMessageReceivedCallback, event, on_preview_received)
+SET_CALLBACK(IGCsourceSetMessageRequestedCallback, event, on_message_requested)
+SET_CALLBACK(IGCsourceSetMessageRequestCompletedCallback, event, on_request_completed)
 
 /* ---- the events' inputs and outputs ---- */
 
@@ -708,10 +705,10 @@ EXPORT result IGClogQueryExecute(rec *q, rec **r)
 		set(&result->s[ERROR_DESCRIPTION], "Encrypt is set, but the engine offers no encrypted connections");
 		return 0;
 	}
-	const char *host = q->s[HOST] ? q->s[HOST] : "";
+	const char *host = TEXT(q->s[HOST]);
 	reader in = { dial(host, q->i[PORT], 10000, &cause), NULL, 0 };
 	if (in.fd < 0) {
-		asprintf(&result->s[ERROR_DESCRIPTION], "Could not connect to %s:%d: %s", host, q->i[PORT], cause);
+		set_formatted(&result->s[ERROR_DESCRIPTION], "Could not connect to %s:%d: %s", host, q->i[PORT], cause);
 		free(cause);
 		return 0;
 	}
@@ -720,9 +717,8 @@ EXPORT result IGClogQueryExecute(rec *q, rec **r)
 	flags[INCLUDE_COUNT] = 0;
 	snprintf(after, sizeof after, "%.17g", q->d[AFTER]);
 	snprintf(before, sizeof before, "%.17g", q->d[BEFORE]);
-#define TEXT(K) (q->s[K] ? q->s[K] : "")
-	frame(&query, &length, "QUERY", TEXT(USERNAME), TEXT(PASSWORD), TEXT(CHANNEL), TEXT(FILTER), TEXT(QUERY_LOG_ID),
-	      flags, after, before, NULL);
+	frame(&query, &length, "QUERY", TEXT(q->s[USERNAME]), TEXT(q->s[PASSWORD]), TEXT(q->s[CHANNEL]), TEXT(q->s[FILTER]),
+	      TEXT(q->s[QUERY_LOG_ID]), flags, after, before, NULL);
 	send_all(in.fd, query, length);
 	free(query);
 	set(&result->s[ERROR_DESCRIPTION], "The engine closed the connection before the end of the result");
