@@ -227,6 +227,8 @@ static char *read_line(reader *rd)
 		}
 		char chunk[4096];
 		ssize_t got = recv(rd->fd, chunk, sizeof chunk, 0);
+		if (got < 0 && errno == EINTR) /* the runtime's signals interrupt calls with a timeout */
+			continue;
 		if (got <= 0)
 			return NULL;
 		append(&rd->data, &rd->length, chunk, got);
@@ -237,6 +239,8 @@ static int send_all(int fd, const char *data, size_t length)
 {
 	while (length > 0) {
 		ssize_t sent = send(fd, data, length, MSG_NOSIGNAL);
+		if (sent < 0 && errno == EINTR)
+			continue;
 		if (sent <= 0)
 			return -1;
 		data += sent;
@@ -268,7 +272,10 @@ static int dial(const char *host, int port, int timeout_ms, char **cause)
 		if (error == EINPROGRESS) {
 			struct pollfd p = { .fd = fd, .events = POLLOUT };
 			socklen_t size = sizeof error;
-			if (poll(&p, 1, timeout_ms) == 1)
+			int ready;
+			while ((ready = poll(&p, 1, timeout_ms)) < 0 && errno == EINTR)
+				;
+			if (ready == 1)
 				getsockopt(fd, SOL_SOCKET, SO_ERROR, &error, &size);
 			else
 				error = ETIMEDOUT;
