@@ -338,6 +338,15 @@ static void send_frames(connection *c, const char *frames, size_t length)
 	send_all(c->in.fd, frames, length);
 }
 
+/* Reads the next frame, which goes to the debug log; NULL at the end. */
+static char *receive(connection *c)
+{
+	char *line = read_line(&c->in);
+	if (line)
+		debug(c, "received", line, strlen(line));
+	return line;
+}
+
 static void dispose_connection(rec *r)
 {
 	connection *c = (connection *)r;
@@ -448,8 +457,7 @@ static void *serve(void *argument)
 	rec *reason = make(sizeof(rec));
 	char *line, *f[8];
 	int destination = c->kind[0] == 'D';
-	while ((line = read_line(&c->in))) {
-		debug(c, "received", line, strlen(line));
+	while ((line = receive(c))) {
 		int n = split(line, f, 8);
 		if (!strcmp(f[0], "STOP")) {
 			reason->i[DUE_TO_IGUANA] = 1;
@@ -518,9 +526,7 @@ static result connect_to(connection *c, const char *host, int port, const char *
 		frame(&hello, &length, c->kind, channel, NULL);
 		send_frames(c, hello, length);
 		free(hello);
-		answer = read_line(&c->in);
-		if (answer)
-			debug(c, "received", answer, strlen(answer));
+		answer = receive(c);
 		if (!answer)
 			failure = fail("The engine at %s:%d did not answer within %d ms", host, port, timeout);
 		else if (split(answer, f, 2) == 2 && !strcmp(f[0], "ERROR"))
@@ -569,8 +575,9 @@ static int wait_for_disconnect(connection *c, int timeout_ms)
 {
 	struct timespec end;
 	clock_gettime(CLOCK_REALTIME, &end);
-	end.tv_sec += timeout_ms / 1000 + (end.tv_nsec + timeout_ms % 1000 * 1000000L) / 1000000000L;
-	end.tv_nsec = (end.tv_nsec + timeout_ms % 1000 * 1000000L) % 1000000000L;
+	long nanoseconds = end.tv_nsec + timeout_ms % 1000 * 1000000L;
+	end.tv_sec += timeout_ms / 1000 + nanoseconds / 1000000000L;
+	end.tv_nsec = nanoseconds % 1000000000L;
 	pthread_mutex_lock(&c->lock);
 	int timed_out = 0;
 	while (c->connected && !timed_out)
