@@ -216,14 +216,18 @@ namespace talmeTor.Iguana.Plugin
 
 		/// <summary>
 		/// Removes the listener before dropping the table entry and releasing the handle, so no
-		/// callback is delivered for an id that no longer resolves.
+		/// callback is delivered for an id that no longer resolves. An instance made from an
+		/// existing handle registered neither, so it only releases.
 		/// </summary>
 		private void CleanUp()
 		{
 			if ( this.DestinationHandle != (System.IntPtr)0 )
 			{
-				CheckResult( IGCdestinationRemoveListener( this.DestinationHandle, this.EventId ) );
-				EventTable.Remove( this.EventId );
+				if ( this.EventId != (System.IntPtr)0 )
+				{
+					CheckResult( IGCdestinationRemoveListener( this.DestinationHandle, this.EventId ) );
+					EventTable.Remove( this.EventId );
+				}
 				CheckResult( IGCdestinationRelease( this.DestinationHandle ) );
 				this.DestinationHandle = (System.IntPtr)0;
 			}

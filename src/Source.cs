@@ -109,11 +109,14 @@ namespace talmeTor.Iguana.Plugin
    private void CleanUp()
    {
       // Removes the listener before releasing, so no callback arrives for an id no longer in the
-      // table.
+      // table. An instance made from a handle (EventId zero) registered none and only releases.
       if (SourceHandle!=IntPtr.Zero)
       {
-         CheckResult (IGCsourceRemoveListener (SourceHandle, EventId));
-         EventTable.Remove(EventId);
+         if (EventId!=IntPtr.Zero)
+         {
+            CheckResult (IGCsourceRemoveListener (SourceHandle, EventId));
+            EventTable.Remove(EventId);
+         }
          CheckResult (IGCsourceRelease (SourceHandle));
          SourceHandle=IntPtr.Zero;
       }

@@ -85,4 +85,28 @@ public class ConnectionTests
 		Assert.Contains( "received: OK\n", Log );
 		Assert.Contains( "received: STOP\t0\tNo more messages for channel 'D'\n", Log );
 	}
+
+	/// <summary>
+	/// A fresh domain has made no Destination or Source with events, so its wrappers of an
+	/// existing handle are the first of their kind there.
+	/// </summary>
+	[Fact]
+	public void WrappersOfAnExistingHandleDisposeBeforeAnyOtherInstance()
+	{
+		var Destination = new Destination();
+		var Source = new Source();
+		AppDomain Fresh = AppDomain.CreateDomain( "Fresh", null, AppDomain.CurrentDomain.SetupInformation );
+		Fresh.SetData( "Handles", new[] { Destination.handle(), Source.handle() } );
+		Fresh.DoCallBack( DisposeWrappersOfHandles );
+		AppDomain.Unload( Fresh );
+		Destination.Dispose();
+		Source.Dispose();
+	}
+
+	static void DisposeWrappersOfHandles()
+	{
+		var Handles = (IntPtr[])AppDomain.CurrentDomain.GetData( "Handles" );
+		new Destination( Handles[0] ).Dispose();
+		new Source( Handles[1] ).Dispose();
+	}
 }
