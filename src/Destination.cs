@@ -179,6 +179,7 @@ namespace talmeTor.Iguana.Plugin
 
 			MultiByteString MbCharacterEncoding = new MultiByteString( "UTF-8" );
 			CheckResult( IGCcharacterEncodingSetCharacterEncoding( MbCharacterEncoding.mbPtr() ) );
+			System.GC.KeepAlive( MbCharacterEncoding );
 		}
 
 		private System.ComponentModel.Container components = null;
@@ -286,6 +287,7 @@ namespace talmeTor.Iguana.Plugin
 			MultiByteString MbFileName = new MultiByteString( FileName );
 
 			CheckResult( IGCdestinationEnableDebugLogging( this.DestinationHandle, MbFileName.mbPtr() ) );
+			System.GC.KeepAlive( MbFileName );
 
 			System.GC.KeepAlive( this );
 		}
@@ -296,6 +298,8 @@ namespace talmeTor.Iguana.Plugin
 			MultiByteString MbChannelName = new MultiByteString( ChannelName );
 
 			CheckResult( IGCdestinationConnect( this.DestinationHandle, MbHostName.mbPtr(), PortNumber, MbChannelName.mbPtr() ) );
+			System.GC.KeepAlive( MbHostName );
+			System.GC.KeepAlive( MbChannelName );
 
 			System.GC.KeepAlive( this );
 		}

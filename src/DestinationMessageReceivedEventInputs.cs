@@ -50,6 +50,7 @@ namespace talmeTor.Iguana.Plugin
 
 			MultiByteString MbCharacterEncoding = new MultiByteString( "UTF-8" );
 			CheckResult( IGCcharacterEncodingSetCharacterEncoding( MbCharacterEncoding.mbPtr() ) );
+			System.GC.KeepAlive( MbCharacterEncoding );
 		}
 
 		public DestinationMessageReceivedEventInputs()

@@ -120,6 +120,7 @@ namespace talmeTor.Iguana.Plugin
             // constructor, and its pointer is what the native side receives.
             MultiByteString MbErrorLogMessage = new MultiByteString(ErrorLogMessage);
             CheckResult(IGCdestinationMessageReceivedEventOutputsAddErrorLogMessage(DestinationMessageReceivedEventOutputsHandle, MbErrorLogMessage.mbPtr()));
+            GC.KeepAlive(MbErrorLogMessage);
             // Keeps the wrapper reachable until the native call has returned. Without it, the
             // finalizer could release the handle while the call is still using it.
             GC.KeepAlive(this);
@@ -129,6 +130,7 @@ namespace talmeTor.Iguana.Plugin
         {
             MultiByteString MbWarningLogMessage = new MultiByteString(WarningLogMessage);
             CheckResult(IGCdestinationMessageReceivedEventOutputsAddWarningLogMessage(DestinationMessageReceivedEventOutputsHandle, MbWarningLogMessage.mbPtr()));
+            GC.KeepAlive(MbWarningLogMessage);
             GC.KeepAlive(this);
         }
 
@@ -136,6 +138,7 @@ namespace talmeTor.Iguana.Plugin
         {
             MultiByteString MbInfoLogMessage = new MultiByteString(InfoLogMessage);
             CheckResult(IGCdestinationMessageReceivedEventOutputsAddInfoLogMessage(DestinationMessageReceivedEventOutputsHandle, MbInfoLogMessage.mbPtr()));
+            GC.KeepAlive(MbInfoLogMessage);
             GC.KeepAlive(this);
         }
 
@@ -143,6 +146,7 @@ namespace talmeTor.Iguana.Plugin
         {
             MultiByteString MbDebugLogMessage = new MultiByteString(DebugLogMessage);
             CheckResult(IGCdestinationMessageReceivedEventOutputsAddDebugLogMessage(DestinationMessageReceivedEventOutputsHandle, MbDebugLogMessage.mbPtr()));
+            GC.KeepAlive(MbDebugLogMessage);
             GC.KeepAlive(this);
         }
 
@@ -248,6 +252,7 @@ namespace talmeTor.Iguana.Plugin
                 // for the duration of the native call.
                 MultiByteString MbValue = new MultiByteString(value);
                 CheckResult(IGCdestinationMessageReceivedEventOutputsSetStopChannelReason(DestinationMessageReceivedEventOutputsHandle, MbValue.mbPtr()));
+                GC.KeepAlive(MbValue);
                 GC.KeepAlive(this);
             }
         }
@@ -270,6 +275,7 @@ namespace talmeTor.Iguana.Plugin
             // before any string crosses the boundary.
             MultiByteString MbCharacterEncoding = new MultiByteString("UTF-8");
             CheckResult(IGCcharacterEncodingSetCharacterEncoding(MbCharacterEncoding.mbPtr()));
+            GC.KeepAlive(MbCharacterEncoding);
         }
     }
 }

@@ -142,6 +142,7 @@ namespace talmeTor.Iguana.Plugin
             // applies the setting.
             MultiByteString MbCharacterEncoding = new MultiByteString("UTF-8");
             CheckResult(IGCcharacterEncodingSetCharacterEncoding(MbCharacterEncoding.mbPtr()));
+            GC.KeepAlive(MbCharacterEncoding);
         }
     }
 }

@@ -201,6 +201,7 @@ namespace talmeTor.Iguana.Plugin {
 				// native side receives only a pointer to that buffer.
 				MultiByteString MbValue = new MultiByteString(value);
 				CheckResult(IGClogQuerySetHost(LogQueryHandle, MbValue.mbPtr()));
+				GC.KeepAlive(MbValue);
 				GC.KeepAlive(this);
 			}
 		}
@@ -233,6 +234,7 @@ namespace talmeTor.Iguana.Plugin {
 			set {
 				MultiByteString MbValue = new MultiByteString(value);
 				CheckResult(IGClogQuerySetUsername(LogQueryHandle, MbValue.mbPtr()));
+				GC.KeepAlive(MbValue);
 				GC.KeepAlive(this);
 			}
 		}
@@ -252,6 +254,7 @@ namespace talmeTor.Iguana.Plugin {
 			set {
 				MultiByteString MbValue = new MultiByteString(value);
 				CheckResult(IGClogQuerySetPassword(LogQueryHandle, MbValue.mbPtr()));
+				GC.KeepAlive(MbValue);
 				GC.KeepAlive(this);
 			}
 		}
@@ -284,6 +287,7 @@ namespace talmeTor.Iguana.Plugin {
 			set {
 				MultiByteString MbValue = new MultiByteString(value);
 				CheckResult(IGClogQuerySetFilter(LogQueryHandle, MbValue.mbPtr()));
+				GC.KeepAlive(MbValue);
 				GC.KeepAlive(this);
 			}
 		}
@@ -299,6 +303,7 @@ namespace talmeTor.Iguana.Plugin {
 			set {
 				MultiByteString MbValue = new MultiByteString(value);
 				CheckResult(IGClogQuerySetChannelName(LogQueryHandle, MbValue.mbPtr()));
+				GC.KeepAlive(MbValue);
 				GC.KeepAlive(this);
 			}
 		}
@@ -314,6 +319,7 @@ namespace talmeTor.Iguana.Plugin {
 			set {
 				MultiByteString MbValue = new MultiByteString(value);
 				CheckResult(IGClogQuerySetMessageLogId(LogQueryHandle, MbValue.mbPtr()));
+				GC.KeepAlive(MbValue);
 				GC.KeepAlive(this);
 			}
 		}
@@ -557,6 +563,7 @@ namespace talmeTor.Iguana.Plugin {
 			// getters, as UTF-8. Changing this name changes how every string property is
 			// converted.
 			CheckResult(IGCcharacterEncodingSetCharacterEncoding(CharEncoding.mbPtr()));
+			GC.KeepAlive(CharEncoding);
 		}
 	}
 }

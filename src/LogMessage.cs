@@ -245,6 +245,7 @@ namespace talmeTor.Iguana.Plugin
             // would be decoded under whatever encoding the library last held.
             MultiByteString MbCharacterEncoding = new MultiByteString("UTF-8");
             CheckResult(IGCcharacterEncodingSetCharacterEncoding(MbCharacterEncoding.mbPtr()));
+            GC.KeepAlive(MbCharacterEncoding);
         }
     }
 }

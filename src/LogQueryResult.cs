@@ -123,6 +123,7 @@ namespace talmeTor.Iguana.Plugin
       // finalizer.
       MultiByteString CharacterEncoding=new MultiByteString("UTF-8");
       CheckResult (IGCcharacterEncodingSetCharacterEncoding (CharacterEncoding.mbPtr()));
+      GC.KeepAlive(CharacterEncoding);
    }
    /// <summary>
    /// Indexed view of the owner's messages; every access goes to native code, so Count and items

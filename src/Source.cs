@@ -151,6 +151,7 @@ namespace talmeTor.Iguana.Plugin
 
       MultiByteString CharacterEncoding=new MultiByteString("UTF-8");
       CheckResult (IGCcharacterEncodingSetCharacterEncoding (CharacterEncoding.mbPtr()));
+      GC.KeepAlive(CharacterEncoding);
    }
 
    private void SetupCallbacks()
@@ -179,6 +180,7 @@ namespace talmeTor.Iguana.Plugin
       // string it keeps.
       MultiByteString mbFileName=new MultiByteString(FileName);
       CheckResult (IGCsourceEnableDebugLogging (SourceHandle, mbFileName.mbPtr()));
+      GC.KeepAlive(mbFileName);
 
       GC.KeepAlive(this);
    }
@@ -187,6 +189,8 @@ namespace talmeTor.Iguana.Plugin
       MultiByteString mbHostName=new MultiByteString(HostName);
       MultiByteString mbChannelName=new MultiByteString(ChannelName);
       CheckResult (IGCsourceConnect (SourceHandle, mbHostName.mbPtr(), PortNumber, mbChannelName.mbPtr()));
+      GC.KeepAlive(mbHostName);
+      GC.KeepAlive(mbChannelName);
 
       GC.KeepAlive(this);
    }

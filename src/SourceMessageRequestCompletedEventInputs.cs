@@ -121,6 +121,7 @@ namespace talmeTor.Iguana.Plugin
 
       MultiByteString CharacterEncoding=new MultiByteString("UTF-8");
       CheckResult (IGCcharacterEncodingSetCharacterEncoding (CharacterEncoding.mbPtr()));
+      GC.KeepAlive(CharacterEncoding);
    }
    }
 }

@@ -129,6 +129,7 @@ namespace talmeTor.Iguana.Plugin
       // Sets the native string encoding to UTF-8 so strings passed through MultiByteString decode
       // the same way on both sides.
       CheckResult(IGCcharacterEncodingSetCharacterEncoding(mb_character_encoding.mbPtr()));
+      GC.KeepAlive(mb_character_encoding);
     }
     #endregion
   }

@@ -171,6 +171,7 @@ namespace talmeTor.Iguana.Plugin
         // before it crosses into native code.
         MultiByteString MbErrorLogMessage = new MultiByteString(ErrorLogMessage);
         CheckResult(IGCsourceMessageRequestedEventOutputsAddErrorLogMessage(SourceMessageRequestedEventOutputsHandle, MbErrorLogMessage.mbPtr()));
+        GC.KeepAlive(MbErrorLogMessage);
         // Keeps the wrapper reachable until the native call returns; without it the finalizer
         // could release the handle while the call is still using it.
         GC.KeepAlive(this);
@@ -186,6 +187,7 @@ namespace talmeTor.Iguana.Plugin
         MultiByteString MbWarningLogMessage = new MultiByteString(WarningLogMessage);
         // Without the KeepAlive below, the finalizer could release the handle during this call.
         CheckResult(IGCsourceMessageRequestedEventOutputsAddWarningLogMessage(SourceMessageRequestedEventOutputsHandle, MbWarningLogMessage.mbPtr()));
+        GC.KeepAlive(MbWarningLogMessage);
         GC.KeepAlive(this);
       }
 
@@ -200,6 +202,7 @@ namespace talmeTor.Iguana.Plugin
         // The handle is only read here, so the KeepAlive below is what holds the object alive
         // through the native call.
         CheckResult(IGCsourceMessageRequestedEventOutputsAddInfoLogMessage(SourceMessageRequestedEventOutputsHandle, MbInfoLogMessage.mbPtr()));
+        GC.KeepAlive(MbInfoLogMessage);
         GC.KeepAlive(this);
       }
 
@@ -214,6 +217,7 @@ namespace talmeTor.Iguana.Plugin
         // Same pattern as the other log methods: convert, call, then keep the wrapper alive past
         // the call.
         CheckResult(IGCsourceMessageRequestedEventOutputsAddDebugLogMessage(SourceMessageRequestedEventOutputsHandle, MbDebugLogMessage.mbPtr()));
+        GC.KeepAlive(MbDebugLogMessage);
         GC.KeepAlive(this);
       }
 
@@ -241,6 +245,7 @@ namespace talmeTor.Iguana.Plugin
           // while it is stored.
           MultiByteString MbValue = new MultiByteString(value);
           CheckResult(IGCsourceMessageRequestedEventOutputsSetOutboundMessage(SourceMessageRequestedEventOutputsHandle, MbValue.mbPtr()));
+          GC.KeepAlive(MbValue);
           GC.KeepAlive(this);
         }
       }
@@ -264,6 +269,7 @@ namespace talmeTor.Iguana.Plugin
         {
           MultiByteString MbValue = new MultiByteString(value);
           CheckResult(IGCsourceMessageRequestedEventOutputsSetPluginMessageId(SourceMessageRequestedEventOutputsHandle, MbValue.mbPtr()));
+          GC.KeepAlive(MbValue);
           GC.KeepAlive(this);
         }
       }
@@ -338,6 +344,7 @@ namespace talmeTor.Iguana.Plugin
           // same text.
           MultiByteString MbValue = new MultiByteString(value);
           CheckResult(IGCsourceMessageRequestedEventOutputsSetStopChannelReason(SourceMessageRequestedEventOutputsHandle, MbValue.mbPtr()));
+          GC.KeepAlive(MbValue);
           GC.KeepAlive(this);
         }
       }
@@ -357,6 +364,7 @@ namespace talmeTor.Iguana.Plugin
       // Each wrapper type sets the same UTF-8 encoding, so whichever type loads first puts it in
       // place.
       CheckResult(IGCcharacterEncodingSetCharacterEncoding(mb_character_encoding.mbPtr()));
+      GC.KeepAlive(mb_character_encoding);
     }
     #endregion
   }
