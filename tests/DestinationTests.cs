@@ -12,7 +12,7 @@ public class DestinationTests
 	/// Connects a destination to channel D, runs the handler for each message until the engine
 	/// ends the connection, and returns the reason.
 	/// </summary>
-	static DisconnectReason Run( EngineProcess Engine, Destination.MessageReceivedEvent Handler )
+	internal static DisconnectReason Run( EngineProcess Engine, Destination.MessageReceivedEvent Handler )
 	{
 		var Destination = new Destination();
 		Destination.MessageReceived += Handler;

@@ -12,11 +12,7 @@ public class LogQueryTests
 	static EngineProcess EngineAfterDestinationRun()
 	{
 		var Engine = new EngineProcess( "--destination", "D=" + EngineProcess.MessageFile( "alpha", "beta" ), "--user", "admin", "--password", "secret" );
-		var Destination = new Destination();
-		Destination.MessageReceived += ( sender, Args, Inputs, Outputs ) => Outputs.MessageProcessedFlag = true;
-		Destination.Connect( "localhost", Engine.Port, "D" );
-		Assert.True( Destination.WaitForDisconnectWithTimeout( 10000 ) );
-		Destination.Dispose();
+		DestinationTests.Run( Engine, ( sender, Args, Inputs, Outputs ) => Outputs.MessageProcessedFlag = true );
 		return Engine;
 	}
 
