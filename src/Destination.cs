@@ -222,15 +222,15 @@ namespace talmeTor.Iguana.Plugin
 		/// </summary>
 		private void CleanUp()
 		{
-			if ( this.DestinationHandle != (System.IntPtr)0 )
+			if ( this.DestinationHandle != System.IntPtr.Zero )
 			{
-				if ( this.EventId != (System.IntPtr)0 )
+				if ( this.EventId != System.IntPtr.Zero )
 				{
 					CheckResult( IGCdestinationRemoveListener( this.DestinationHandle, this.EventId ) );
 					EventTable.Remove( this.EventId );
 				}
 				CheckResult( IGCdestinationRelease( this.DestinationHandle ) );
-				this.DestinationHandle = (System.IntPtr)0;
+				this.DestinationHandle = System.IntPtr.Zero;
 			}
 		}
 
@@ -253,7 +253,7 @@ namespace talmeTor.Iguana.Plugin
 		/// </summary>
 		private static void CheckResult( System.IntPtr Result )
 		{
-			if ( Result != (System.IntPtr)0 )
+			if ( Result != System.IntPtr.Zero )
 			{
 				PluginException.ThrowPluginException( Result );
 			}

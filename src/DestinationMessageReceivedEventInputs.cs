@@ -76,10 +76,10 @@ namespace talmeTor.Iguana.Plugin
 		/// </summary>
 		private void CleanUp()
 		{
-			if ( this.DestinationMessageReceivedEventInputsHandle != (System.IntPtr)0 )
+			if ( this.DestinationMessageReceivedEventInputsHandle != System.IntPtr.Zero )
 			{
 				CheckResult( IGCdestinationMessageReceivedEventInputsRelease( this.DestinationMessageReceivedEventInputsHandle ) );
-				this.DestinationMessageReceivedEventInputsHandle = (System.IntPtr)0;
+				this.DestinationMessageReceivedEventInputsHandle = System.IntPtr.Zero;
 			}
 		}
 
@@ -95,7 +95,7 @@ namespace talmeTor.Iguana.Plugin
 
 		private static void CheckResult( System.IntPtr Result )
 		{
-			if ( Result != (System.IntPtr)0 )
+			if ( Result != System.IntPtr.Zero )
 			{
 				PluginException.ThrowPluginException( Result );
 			}

@@ -110,7 +110,7 @@ namespace talmeTor.Iguana.Plugin
         /// </summary>
         static void CheckResult(IntPtr Result)
         {
-            if (Result != (IntPtr)0)
+            if (Result != IntPtr.Zero)
                 PluginException.ThrowPluginException(Result);
         }
 

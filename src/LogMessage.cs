@@ -91,7 +91,7 @@ namespace talmeTor.Iguana.Plugin
 
         static void CheckResult(IntPtr Result)
         {
-            if (Result != (IntPtr)0)
+            if (Result != IntPtr.Zero)
                 PluginException.ThrowPluginException(Result);
         }
 
