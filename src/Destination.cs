@@ -102,12 +102,12 @@ namespace talmeTor.Iguana.Plugin
 			[MethodImplAttribute(MethodImplOptions.Synchronized)]
 			add
 			{
-				MessageReceivedEventDelegate = ( (MessageReceivedEvent)Delegate.Combine( MessageReceivedEventDelegate, value ) );
+				MessageReceivedEventDelegate += value;
 			}
 			[MethodImplAttribute(MethodImplOptions.Synchronized)]
 			remove
 			{
-				MessageReceivedEventDelegate = ( (MessageReceivedEvent)Delegate.Remove( MessageReceivedEventDelegate, value ) );
+				MessageReceivedEventDelegate -= value;
 			}
 		}
 
@@ -124,12 +124,12 @@ namespace talmeTor.Iguana.Plugin
 			[MethodImplAttribute(MethodImplOptions.Synchronized)]
 			add
 			{
-				ResubmissionPreviewMessageReceivedEventDelegate = ( (ResubmissionPreviewMessageReceivedEvent)Delegate.Combine( ResubmissionPreviewMessageReceivedEventDelegate, value ) );
+				ResubmissionPreviewMessageReceivedEventDelegate += value;
 			}
 			[MethodImplAttribute(MethodImplOptions.Synchronized)]
 			remove
 			{
-				ResubmissionPreviewMessageReceivedEventDelegate = ( (ResubmissionPreviewMessageReceivedEvent)Delegate.Remove( ResubmissionPreviewMessageReceivedEventDelegate, value ) );
+				ResubmissionPreviewMessageReceivedEventDelegate -= value;
 			}
 		}
 
@@ -146,12 +146,12 @@ namespace talmeTor.Iguana.Plugin
 			[MethodImplAttribute(MethodImplOptions.Synchronized)]
 			add
 			{
-				DisconnectedEventDelegate = ( (DisconnectedEvent)Delegate.Combine( DisconnectedEventDelegate, value ) );
+				DisconnectedEventDelegate += value;
 			}
 			[MethodImplAttribute(MethodImplOptions.Synchronized)]
 			remove
 			{
-				DisconnectedEventDelegate = ( (DisconnectedEvent)Delegate.Remove( DisconnectedEventDelegate, value ) );
+				DisconnectedEventDelegate -= value;
 			}
 		}
 
