@@ -172,9 +172,9 @@ namespace talmeTor.Iguana.Plugin
 			int VersionMajor = Environment.Version.Major;
 			int VersionMinor = Environment.Version.Minor;
 			// Passes 4.0 and any earlier major version. A runtime reporting 4.1 or 5.0 fails.
-			if ( !( VersionMajor <= 4 && ( VersionMajor != 4 || VersionMinor <= 0 ) ) )
+			if ( VersionMajor > 4 || ( VersionMajor == 4 && VersionMinor > 0 ) )
 			{
-				throw new PluginException( String.Concat( new object[] { "The .NET runtime version ", Environment.Version.ToString(), " is not supported. Please contact talmeTor for an updated version." } ) );
+				throw new PluginException( "The .NET runtime version " + Environment.Version.ToString() + " is not supported. Please contact talmeTor for an updated version." );
 			}
 
 			MultiByteString MbCharacterEncoding = new MultiByteString( "UTF-8" );

@@ -43,9 +43,9 @@ namespace talmeTor.Iguana.Plugin
 			// This plugin does not support runtime versions newer than 4.0.
 			int VersionMajor = Environment.Version.Major;
 			int VersionMinor = Environment.Version.Minor;
-			if ( !( VersionMajor <= 4 && ( VersionMajor != 4 || VersionMinor <= 0 ) ) )
+			if ( VersionMajor > 4 || ( VersionMajor == 4 && VersionMinor > 0 ) )
 			{
-				throw new PluginException( String.Concat( new object[] { "The .NET runtime version ", Environment.Version.ToString(), " is not supported. Please contact talmeTor for an updated version." } ) );
+				throw new PluginException( "The .NET runtime version " + Environment.Version.ToString() + " is not supported. Please contact talmeTor for an updated version." );
 			}
 
 			MultiByteString MbCharacterEncoding = new MultiByteString( "UTF-8" );

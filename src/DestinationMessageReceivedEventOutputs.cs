@@ -267,7 +267,7 @@ namespace talmeTor.Iguana.Plugin
             int iMinor = Environment.Version.Minor;
             // Accepts major versions below 4, or exactly 4.0. For example, 2.0 and 4.0 pass, while
             // 4.1 and 5.0 throw.
-            if (!((iMajor <= 4) && ((iMajor != 4) || (iMinor <= 0))))
+            if (iMajor > 4 || (iMajor == 4 && iMinor > 0))
             {
                 throw new PluginException("The .NET runtime version " + Environment.Version.ToString() + " is not supported. Please contact talmeTor for an updated version.");
             }

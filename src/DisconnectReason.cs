@@ -134,7 +134,7 @@ namespace talmeTor.Iguana.Plugin
             int iMajor = Environment.Version.Major;
             int iMinor = Environment.Version.Minor;
             // Same version gate as the other wrappers: below 4, or exactly 4.0, is allowed.
-            if (!((iMajor <= 4) && ((iMajor != 4) || (iMinor <= 0))))
+            if (iMajor > 4 || (iMajor == 4 && iMinor > 0))
             {
                 throw new PluginException("The .NET runtime version " + Environment.Version.ToString() + " is not supported. Please contact talmeTor for an updated version.");
             }

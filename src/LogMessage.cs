@@ -237,7 +237,7 @@ namespace talmeTor.Iguana.Plugin
             int iMinor = Environment.Version.Minor;
             // Only runtimes below major version 4, or exactly 4.0, are accepted. A runtime such as
             // 5.0 throws before any native call is made.
-            if (!((iMajor <= 4) && ((iMajor != 4) || (iMinor <= 0))))
+            if (iMajor > 4 || (iMajor == 4 && iMinor > 0))
             {
                 throw new PluginException("The .NET runtime version " + Environment.Version.ToString() + " is not supported. Please contact talmeTor for an updated version.");
             }
