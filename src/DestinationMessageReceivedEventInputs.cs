@@ -109,13 +109,13 @@ namespace talmeTor.Iguana.Plugin
 		{
 			get
 			{
-				System.IntPtr ReturnValue;
-				CheckResult( IGCdestinationMessageReceivedEventInputsGetMessage( this.DestinationMessageReceivedEventInputsHandle, out ReturnValue ) );
+				System.IntPtr MbReturnValue;
+				CheckResult( IGCdestinationMessageReceivedEventInputsGetMessage( this.DestinationMessageReceivedEventInputsHandle, out MbReturnValue ) );
 
-				System.String MbReturnValue = MultiByteString.getUniString( ReturnValue );
+				System.String ReturnValue = MultiByteString.getUniString( MbReturnValue );
 
 				System.GC.KeepAlive( this );
-				return MbReturnValue;
+				return ReturnValue;
 			}
 		}
 
@@ -123,13 +123,13 @@ namespace talmeTor.Iguana.Plugin
 		{
 			get
 			{
-				System.IntPtr ReturnValue;
-				CheckResult( IGCdestinationMessageReceivedEventInputsGetMessageLogId( this.DestinationMessageReceivedEventInputsHandle, out ReturnValue ) );
+				System.IntPtr MbReturnValue;
+				CheckResult( IGCdestinationMessageReceivedEventInputsGetMessageLogId( this.DestinationMessageReceivedEventInputsHandle, out MbReturnValue ) );
 
-				System.String MbReturnValue = MultiByteString.getUniString( ReturnValue );
+				System.String ReturnValue = MultiByteString.getUniString( MbReturnValue );
 
 				System.GC.KeepAlive( this );
-				return MbReturnValue;
+				return ReturnValue;
 			}
 		}
 	}

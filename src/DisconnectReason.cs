@@ -120,12 +120,12 @@ namespace talmeTor.Iguana.Plugin
         {
             get
             {
-                IntPtr ReturnValue;
-                CheckResult(IGCdisconnectReasonGetDescription(DisconnectReasonHandle, out ReturnValue));
+                IntPtr MbReturnValue;
+                CheckResult(IGCdisconnectReasonGetDescription(DisconnectReasonHandle, out MbReturnValue));
                 // The string is copied into managed memory before returning.
-                String MbReturnValue = MultiByteString.getUniString(ReturnValue);
+                String ReturnValue = MultiByteString.getUniString(MbReturnValue);
                 GC.KeepAlive(this);
-                return MbReturnValue;
+                return ReturnValue;
             }
         }
 

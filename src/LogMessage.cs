@@ -99,13 +99,13 @@ namespace talmeTor.Iguana.Plugin
         {
             get
             {
-                IntPtr ReturnValue;
-                CheckResult(IGClogMessageGetChannelName(LogMessageHandle, out ReturnValue));
+                IntPtr MbReturnValue;
+                CheckResult(IGClogMessageGetChannelName(LogMessageHandle, out MbReturnValue));
                 // Converted with the UTF-8 setting from the static constructor, and copied before
                 // the call returns.
-                String MbReturnValue = MultiByteString.getUniString(ReturnValue);
+                String ReturnValue = MultiByteString.getUniString(MbReturnValue);
                 GC.KeepAlive(this);
-                return MbReturnValue;
+                return ReturnValue;
             }
         }
 
@@ -113,11 +113,11 @@ namespace talmeTor.Iguana.Plugin
         {
             get
             {
-                IntPtr ReturnValue;
-                CheckResult(IGClogMessageGetMessageType(LogMessageHandle, out ReturnValue));
-                String MbReturnValue = MultiByteString.getUniString(ReturnValue);
+                IntPtr MbReturnValue;
+                CheckResult(IGClogMessageGetMessageType(LogMessageHandle, out MbReturnValue));
+                String ReturnValue = MultiByteString.getUniString(MbReturnValue);
                 GC.KeepAlive(this);
-                return MbReturnValue;
+                return ReturnValue;
             }
         }
 
@@ -125,11 +125,11 @@ namespace talmeTor.Iguana.Plugin
         {
             get
             {
-                IntPtr ReturnValue;
-                CheckResult(IGClogMessageGetContent(LogMessageHandle, out ReturnValue));
-                String MbReturnValue = MultiByteString.getUniString(ReturnValue);
+                IntPtr MbReturnValue;
+                CheckResult(IGClogMessageGetContent(LogMessageHandle, out MbReturnValue));
+                String ReturnValue = MultiByteString.getUniString(MbReturnValue);
                 GC.KeepAlive(this);
-                return MbReturnValue;
+                return ReturnValue;
             }
         }
 
@@ -137,11 +137,11 @@ namespace talmeTor.Iguana.Plugin
         {
             get
             {
-                IntPtr ReturnValue;
-                CheckResult(IGClogMessageGetMessageLogId(LogMessageHandle, out ReturnValue));
-                String MbReturnValue = MultiByteString.getUniString(ReturnValue);
+                IntPtr MbReturnValue;
+                CheckResult(IGClogMessageGetMessageLogId(LogMessageHandle, out MbReturnValue));
+                String ReturnValue = MultiByteString.getUniString(MbReturnValue);
                 GC.KeepAlive(this);
-                return MbReturnValue;
+                return ReturnValue;
             }
         }
 
@@ -149,11 +149,11 @@ namespace talmeTor.Iguana.Plugin
         {
             get
             {
-                IntPtr ReturnValue;
-                CheckResult(IGClogMessageGetReferenceLogId(LogMessageHandle, out ReturnValue));
-                String MbReturnValue = MultiByteString.getUniString(ReturnValue);
+                IntPtr MbReturnValue;
+                CheckResult(IGClogMessageGetReferenceLogId(LogMessageHandle, out MbReturnValue));
+                String ReturnValue = MultiByteString.getUniString(MbReturnValue);
                 GC.KeepAlive(this);
-                return MbReturnValue;
+                return ReturnValue;
             }
         }
 
